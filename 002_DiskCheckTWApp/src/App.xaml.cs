@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Windows;
 using System.Windows.Markup;
+using System.Windows.Media;
 
 namespace DiskCheckTW.App;
 
@@ -13,11 +14,34 @@ public partial class App : Application{
   private bool
     _ownsMutex;
 
+  public App()
+  {
+    AppDomain.CurrentDomain.UnhandledException += (_, ex) => UiLog.Append("AppDomain.UnhandledException", ex.ExceptionObject);
+    DispatcherUnhandledException += (_, ex) =>
+    {
+      UiLog.Append("Application.DispatcherUnhandledException", ex.Exception);
+      // Marking the exception handled keeps the program running after a UI-thread failure;
+      // the message box then reports it.
+      ex.Handled = true;
+      MessageBox.Show(ex.Exception.Message, "App internal exception", MessageBoxButton.OK, MessageBoxImage.Error);
+    };
+  }
+
   protected override void OnStartup(StartupEventArgs e){
     // Runs before any window is created so that Loc lookups in XAML use the saved language. A
     // second instance also applies it before shutting down.
     AppLanguage.Apply();
     base.OnStartup(e);
+    // If theme setup fails, the error is only logged and startup continues.
+    try
+    {
+      ThemeService.Initialize();
+      ThemeService.Apply(ThemeService.Current);
+    }
+    catch (Exception ex)
+    {
+      UiLog.Append("App.OnStartup", ex);
+    }
     _singleInstance = new Mutex(true, @"Local\DiskCheckTW.App", out var createdNew);
     _ownsMutex = createdNew;
     if(!createdNew){
@@ -45,7 +69,7 @@ public partial class App : Application{
 }
 
 internal static class AppLanguage{
-  private static readonly string
+  internal static readonly string
     FilePath=Path.Combine(
       Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
       "DiskCheck TW",
@@ -92,6 +116,43 @@ internal static class AppLanguage{
 
   private sealed class LanguageSettings{
     public string Language{get;set;}="";
+  }
+}
+
+internal static class UiLog{
+  // Called from the unhandled-exception handlers, so nothing may escape from here.
+  internal static void Append(string where,object exception){
+    try{
+      var folder=Path.GetDirectoryName(AppLanguage.FilePath)!;
+      Directory.CreateDirectory(folder);
+      File.AppendAllText(Path.Combine(folder,"ui.log"),
+        $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {where}{Environment.NewLine}{exception}{Environment.NewLine}");
+    }catch(Exception){
+    }
+  }
+}
+
+internal enum AppTheme{Light,Dark}
+
+internal static class ThemeService{
+  internal static AppTheme Current{get;private set;}
+
+  internal static void Initialize(){
+    // AppsUseLightTheme 0 means dark; a missing key or value counts as light.
+    using var key=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+      @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
+    Current=key?.GetValue("AppsUseLightTheme") is 0 ? AppTheme.Dark : AppTheme.Light;
+  }
+
+  // The default window and text styles read these SystemColors keys; light keeps the defaults.
+  internal static void Apply(AppTheme theme){
+    if(theme!=AppTheme.Dark)
+      return;
+    var resources=Application.Current.Resources;
+    resources[SystemColors.WindowBrushKey]=new SolidColorBrush(Color.FromRgb(0x20,0x20,0x20));
+    resources[SystemColors.WindowTextBrushKey]=Brushes.White;
+    resources[SystemColors.ControlBrushKey]=new SolidColorBrush(Color.FromRgb(0x2D,0x2D,0x2D));
+    resources[SystemColors.ControlTextBrushKey]=Brushes.White;
   }
 }
 

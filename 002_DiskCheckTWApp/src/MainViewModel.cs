@@ -119,7 +119,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         // These flags have no setters of their own, so every change to _busy or _scanCancellation
         // must raise them by hand.
         Changed(nameof(IsScanning)); Changed(nameof(CanSelectDisk)); Changed(nameof(CanRefresh)); Changed(nameof(CanStartScan));
-        Progress = mode == ScanMode.Quick ? L.T("U022") : L.T("U023");
+        Progress = mode == ScanMode.QuickSample ? L.T("U022") : L.T("U023");
         // A Progress<T> created on the UI thread posts each report back to that thread, so
         // UpdateScan may still run after RunAsync has returned.
         var progress = new Progress<ScanProgress>(UpdateScan);
@@ -185,7 +185,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         ScanErrors = p.ErrorCount.ToString("N0"); ScanSlow = p.SlowCount.ToString("N0");
         ScanAvg = $"{p.AvgLatencyMs:0.0} ms"; ScanMax = $"{p.MaxLatencyMs:0.0} ms";
         // Pending blocks and negative indexes update only the figures, not the grid.
-        if (p.BlockState == BlockState.Pending || p.BlockIndex < 0 || ScanGrid is null) return;
+        if (p.BlockState == BlockState.Untested || p.BlockIndex < 0 || ScanGrid is null) return;
         var color = p.BlockState switch {
             BlockState.Ok => Color.FromRgb(51, 170, 103),
             BlockState.Slow => Color.FromRgb(231, 185, 53),
@@ -219,7 +219,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         Model = Value(disk?.Model); Vendor = Value(disk?.Vendor);
         // Decimal gigabytes are used, so 1,000,204,886,016 bytes show as "1000.2 GB".
         Capacity = disk is { SizeBytes: > 0 } ? $"{disk.SizeBytes / 1_000_000_000.0:0.##} GB" : L.T("U030");
-        Kind = disk?.Kind switch { DriveKind.Hdd => "HDD", DriveKind.Ssd => "SSD", DriveKind.Nvme => "NVMe SSD", _ => L.T("U031") };
+        Kind = disk?.Kind switch { DriveKind.Hdd => "HDD", DriveKind.SataSsd => "SSD", DriveKind.NvmeSsd => "NVMe SSD", _ => L.T("U031") };
         // The bus string "Unknown" counts as missing. The serial keeps only its first four
         // characters, so "ABCDEFGH" becomes "ABCD••••".
         var bus = disk?.BusType; Bus = bus is null or "Unknown" ? L.T("U033") : bus; Serial = string.IsNullOrWhiteSpace(disk?.Serial) ? L.T("U034") : disk.Serial[..Math.Min(4, disk.Serial.Length)] + "••••";
@@ -232,15 +232,15 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         ActionUrgencyText = action.UrgencyText;
         ActionHeadline = action.Headline;
         ActionBrush = action.Urgency switch {
-            ActionUrgency.Now => Brushes.Firebrick,
-            ActionUrgency.SoonImmediateBackup => Brushes.Goldenrod,
-            ActionUrgency.ThreeMonthReview => Brushes.ForestGreen,
+            ActionUrgency.Immediate => Brushes.Firebrick,
+            ActionUrgency.Soon => Brushes.Goldenrod,
+            ActionUrgency.Routine => Brushes.ForestGreen,
             _ => Brushes.Gray
         };
         // Only the Goldenrod background gets black text.
-        ActionTextBrush = action.Urgency == ActionUrgency.SoonImmediateBackup ? Brushes.Black : Brushes.White;
+        ActionTextBrush = action.Urgency == ActionUrgency.Soon ? Brushes.Black : Brushes.White;
         for (var i = 0; i < action.Steps.Count; i++) ActionSteps.Add(new(i + 1 + ".", action.Steps[i].Title, action.Steps[i].Detail));
-        if (action.Urgency == ActionUrgency.ThreeMonthReview) {
+        if (action.Urgency == ActionUrgency.Routine) {
             // The date is recomputed from local time each time Show runs.
             NextCheckDate = L.F("U040", DateTime.Now.AddMonths(3));
             NextCheckVisibility = Visibility.Visible;
@@ -258,9 +258,9 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         LifeRemaining = disk.Kind == DriveKind.Hdd ? L.T("U046") : report.LifeRemainingPercent is { } life ? $"{life}%" : L.T("U047");
         HealthText = report.StatusText;
         HealthBrush = report.Status switch {
-            HealthStatus.Good => Brushes.ForestGreen,
+            HealthStatus.Normal => Brushes.ForestGreen,
             HealthStatus.Caution => Brushes.DarkGoldenrod,
-            HealthStatus.Bad => Brushes.Firebrick,
+            HealthStatus.Danger => Brushes.Firebrick,
             _ => Brushes.Gray
         };
         // A health-unavailable reason replaces the report summary.

@@ -77,7 +77,7 @@ public partial class MainWindow : Window
 
         // The extra warning text goes in front only for a Critical diagnosis. Otherwise the prefix
         // is empty.
-        var warn = HealthAnalyzer.Analyze(_viewModel.SelectedDisk.Disk, _viewModel.LastScan).Status == HealthStatus.Critical
+        var warn = HealthAnalyzer.Analyze(_viewModel.SelectedDisk.Disk, _viewModel.LastScan).Status == HealthStatus.Danger
             ? L.T("U075")
             : "";
         var confirm = MessageBox.Show(
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         }
 
         await _viewModel.StartScanAsync(
-            QuickMode.IsChecked == true ? ScanMode.Quick : ScanMode.Full);
+            QuickMode.IsChecked == true ? ScanMode.QuickSample : ScanMode.Full);
     }
 
     private void StopScan_Click(object sender, RoutedEventArgs e) => _viewModel.StopScan();

@@ -57,7 +57,7 @@ public static class HealthAnalyzer
 
         // Precedence: missing data overrides every finding, then Danger beats Caution beats
         // Normal.
-        var status = healthDataMissing ? (scan is not null && scan.ErrorBlocks > 0 ? HealthStatus.Danger : HealthStatus.Unknown)
+        var status = healthDataMissing ? (scan is not null && scan.ErrorBlocks > 0 ? HealthStatus.Danger : HealthStatus.InsufficientData)
             : findings.Any(f => f.Severity == FindingSeverity.Danger) ? HealthStatus.Danger
             : findings.Any(f => f.Severity == FindingSeverity.Caution) ? HealthStatus.Caution
             : HealthStatus.Normal;

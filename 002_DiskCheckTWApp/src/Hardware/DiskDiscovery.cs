@@ -61,11 +61,11 @@ public static class DiskDiscovery
             byte[]? seekPenalty = NativeDisk.Query(h!, 7);
             // An NVMe bus decides the kind before any seek-penalty check. A missing seek-penalty
             // reply leaves the kind Unknown.
-            var kind = busName == "NVMe" ? DriveKind.Nvme
+            var kind = busName == "NVMe" ? DriveKind.NvmeSsd
                 : seekPenalty is { Length: >= 9 }
-                ? seekPenalty[8] != 0 ? DriveKind.Hdd : DriveKind.Ssd
+                ? seekPenalty[8] != 0 ? DriveKind.Hdd : DriveKind.SataSsd
                 : DriveKind.Unknown;
-            if (kind == DriveKind.Ssd && (busName == "USB" || busName == "RAID"))
+            if (kind == DriveKind.SataSsd && (busName == "USB" || busName == "RAID"))
                 kind = DriveKind.Unknown; // A missing seek penalty behind USB/RAID does not prove flash.
 
             // Logical sector size from the access alignment descriptor.

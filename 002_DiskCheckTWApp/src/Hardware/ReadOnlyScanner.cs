@@ -39,7 +39,7 @@ public sealed class ReadOnlyScanner
     /// scatter reaches the end of the disk. Pure so that it can be tested without
     /// physical media.
     /// </summary>
-    internal static (int AlignBytes, int Sectors, long TotalBytes, long Sectors_, int Blocks) Layout(long sizeBytes, int? sectorSize)
+    internal static (int AlignBytes, int IoSize, long TotalBytes, long Sectors_, int Blocks) Layout(long sizeBytes, int? sectorSize)
     {
         // A missing or non-positive sector size is treated as 512.
         int logical = sectorSize is > 0 ? sectorSize.Value : 512;
@@ -194,7 +194,7 @@ public sealed class ReadOnlyScanner
                     // BlockState ordering Ok below Slow below Error.
                     if (requestState > blockState)
                         blockState = requestState;
-                    ReportProgress(blockIndex: block, state: BlockState.Pending, completed: false);
+                    ReportProgress(blockIndex: block, state: BlockState.Untested, completed: false);
 
                     // A missing or unready device ends the whole scan, and the current block is
                     // left uncounted.

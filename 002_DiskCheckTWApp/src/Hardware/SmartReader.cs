@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using DiskCheckTW.Core.Models;
 using Microsoft.Win32.SafeHandles;
-using static DiskCheckTW.App.NativeDisk;
+using static DiskCheckTW.App.Hardware.NativeDisk;
 
 namespace DiskCheckTW.App.Hardware;
 

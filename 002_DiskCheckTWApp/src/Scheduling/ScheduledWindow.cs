@@ -111,7 +111,7 @@ internal sealed class ScheduledWindow : Window
 
                 var reporter = new Progress<ScanProgress>(p =>
                     progress.Text = $"{disk.Model}{S.Colon}{(p.BlocksTotal == 0 ? 0 : 100.0 * p.CompletedBlocks / p.BlocksTotal):0.0}%");
-                var scan = await scanner.RunAsync(disk, settings.FullScan ? ScanMode.Full : ScanMode.Quick, reporter, _cancel.Token);
+                var scan = await scanner.RunAsync(disk, settings.FullScan ? ScanMode.Full : ScanMode.QuickSample, reporter, _cancel.Token);
                 var diagnosis = HealthAnalyzer.Analyze(disk, scan);
                 var plan = ActionAdvisor.Build(disk, diagnosis, scan);
                 // The report time uses Taipei Standard Time whatever the machine's zone, and the
@@ -134,7 +134,7 @@ internal sealed class ScheduledWindow : Window
                 // Cancelled or aborted scans still get a report file, but they are listed as
                 // Unknown with the abort reason.
                 results.Add(scan.Cancelled || scan.AbortReason is not null
-                    ? (disk.Model, HealthStatus.Unknown, L.T("U109"), scan.AbortReason ?? L.T("U110"))
+                    ? (disk.Model, HealthStatus.InsufficientData, L.T("U109"), scan.AbortReason ?? L.T("U110"))
                     : (disk.Model, diagnosis.Status, diagnosis.StatusText, plan.Headline));
                 // Only a cancelled scan stops the loop; an aborted scan moves on to the next disk.
                 if (scan.Cancelled) break;
@@ -167,9 +167,9 @@ internal sealed class ScheduledWindow : Window
         _content.Children.Add(Label(L.T("U115"), 20));
         foreach (var result in results)
         {
-            var brush = result.Status == HealthStatus.Healthy ? System.Windows.Media.Brushes.ForestGreen
-                : result.Status == HealthStatus.Warning ? System.Windows.Media.Brushes.DarkGoldenrod
-                : result.Status == HealthStatus.Critical ? System.Windows.Media.Brushes.Firebrick
+            var brush = result.Status == HealthStatus.Normal ? System.Windows.Media.Brushes.ForestGreen
+                : result.Status == HealthStatus.Caution ? System.Windows.Media.Brushes.DarkGoldenrod
+                : result.Status == HealthStatus.Danger ? System.Windows.Media.Brushes.Firebrick
                 : System.Windows.Media.Brushes.DimGray;
             _content.Children.Add(new TextBlock
             {
@@ -187,7 +187,7 @@ internal sealed class ScheduledWindow : Window
         AddButton(actions, L.T("U116"), () => { var main = new MainWindow(); Application.Current.MainWindow = main; main.Show(); Close(); });
         AddButton(actions, L.T("U117"), () => Process.Start(new ProcessStartInfo(_reports) { UseShellExecute = true }));
         // 全部健康時，結果短暫顯示後自動關閉視窗。
-        if (results.Count > 0 && !_cancel.IsCancellationRequested && results.All(r => r.Status == HealthStatus.Healthy))
+        if (results.Count > 0 && !_cancel.IsCancellationRequested && results.All(r => r.Status == HealthStatus.Normal))
         {
             // This fires once, after 30 seconds, and closes only when _done is set.
             var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
