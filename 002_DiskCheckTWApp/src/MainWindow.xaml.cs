@@ -188,7 +188,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            Process.Start(new ProcessStartInfo("https://diskcheck.example/diskcheck-tw/")
+            Process.Start(new ProcessStartInfo(OfficialLinks.OfficialSite)
             {
                 UseShellExecute = true,
             });

@@ -29,6 +29,7 @@ public class ReportGeneratorTests
         Assert.Contains(plan.Headline, html);
         Assert.Contains("Reallocated sectors (attribute 05): 8", html);
         Assert.Contains("<tr><th>Power-on time</th><td>1200 hours</td></tr>", html);
+        Assert.Contains($"<a href=\"{OfficialLinks.OfficialSite}\">", html);
         AssertBalanced(html);
     }
 

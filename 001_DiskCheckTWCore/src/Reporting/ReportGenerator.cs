@@ -100,7 +100,7 @@ public static class ReportGenerator
 
         sb.Append(S.T("R003"))
           .Append(S.T("R004"))
-          .Append("https://vendor.example/diskcheck-tw/").Append("\">vendor.example/diskcheck-tw/</a></p>\n")
+          .Append(OfficialLinks.OfficialSite).Append("\">vendor.example/diskcheck-tw/</a></p>\n")
           .Append("</body>\n</html>\n");
 
         return sb.ToString();
