@@ -75,7 +75,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // The extra warning text goes in front only for a Critical diagnosis. Otherwise the prefix
+        // The extra warning text goes in front only for a Danger diagnosis. Otherwise the prefix
         // is empty.
         var warn = HealthAnalyzer.Analyze(_viewModel.SelectedDisk.Disk, _viewModel.LastScan).Status == HealthStatus.Danger
             ? L.T("U075")

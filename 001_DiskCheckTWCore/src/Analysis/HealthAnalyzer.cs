@@ -8,7 +8,7 @@ namespace DiskCheckTW.Core.Analysis;
 public static class HealthAnalyzer
 {
     /// <summary>
-    /// Info findings never raise the status. When health data is missing, status is Unknown unless
+    /// Info findings never raise the status. When health data is missing, status is InsufficientData unless
     /// the scan found error blocks, which still gives Danger.
     /// </summary>
     public static Diagnosis Analyze(PhysicalDiskInfo disk, ScanResult? scan = null)
