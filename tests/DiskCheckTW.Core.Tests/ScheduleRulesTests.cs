@@ -54,6 +54,11 @@ public class ScheduleRulesTests
         Assert.Equal("PT12H", task.Descendants(Ns + "ExecutionTimeLimit").Single().Value);
         Assert.Equal("--scheduled", task.Descendants(Ns + "Arguments").Single().Value);
 
+        // Day 29 in February must fall back to the last day, as Occurrence does in a non-leap year.
+        settings.StartAt = new DateTime(2025, 11, 29, 9, 0, 0);
+        Assert.Contains("<LastDayOfMonth />", ScheduleRules.TaskXml(settings, "S-1-5-21-1", "x.exe"));
+        Assert.Equal(new DateTime(2026, 2, 28, 9, 0, 0), ScheduleRules.Occurrence(settings.StartAt, 3, 1));
+
         settings.FullScan = false;
         Assert.Contains("<ExecutionTimeLimit>PT1H</ExecutionTimeLimit>", ScheduleRules.TaskXml(settings, "S-1-5-21-1", "x.exe"));
     }

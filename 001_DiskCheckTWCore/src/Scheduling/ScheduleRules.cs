@@ -77,10 +77,11 @@ public static class ScheduleRules
         var triggers = Months(settings.StartAt.Month, settings.IntervalMonths)
             .Select(month =>
             {
-                // Day 29 stays a plain Day entry for February, because 2024 is a leap year.
+                // Day 29 becomes LastDayOfMonth for February, because 2023 is not a leap year; the
+                // task then runs on February 28 or 29, as Occurrence does.
                 var day = settings.StartAt.Day;
-                // A start day beyond the month's length (leap February counted) runs on the last day.
-                XElement dayElement = day > DateTime.DaysInMonth(2024, month)
+                // A start day beyond the month's length (non-leap February counted) runs on the last day.
+                XElement dayElement = day > DateTime.DaysInMonth(2023, month)
                     ? new XElement(Ns + "LastDayOfMonth")
                     : new XElement(Ns + "Day", day);
                 // One trigger per month, all sharing one StartBoundary, formatted as local time
