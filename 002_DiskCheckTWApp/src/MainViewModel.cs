@@ -204,9 +204,9 @@ public sealed class MainViewModel : INotifyPropertyChanged {
     /// </summary>
     private static string FormatBytes(long bytes) => $"{bytes / 1_000_000_000.0:0.0} GB";
     /// <summary>
-    /// The negative-time guard keeps the seconds text at zero or more.
+    /// The negative-time guard keeps the seconds text at zero or more. Hours do not wrap at 24.
     /// </summary>
-    private static string FormatElapsed(TimeSpan elapsed) => elapsed < TimeSpan.FromMinutes(1) ? L.F("U029", Math.Max(0, elapsed.TotalSeconds)) : elapsed.ToString(@"hh\:mm\:ss");
+    private static string FormatElapsed(TimeSpan elapsed) => elapsed < TimeSpan.FromMinutes(1) ? L.F("U029", Math.Max(0, elapsed.TotalSeconds)) : $"{(int)elapsed.TotalHours:00}:{elapsed.Minutes:00}:{elapsed.Seconds:00}";
 
     private void Show(PhysicalDiskInfo? disk) {
         Findings.Clear();

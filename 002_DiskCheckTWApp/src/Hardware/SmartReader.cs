@@ -183,7 +183,7 @@ public static class SmartReader
         };
     }
 
-    /// <summary>Legacy SMART_RCV_DRIVE_DATA path for bridges that reject the ATA pass-through command. INPUT-ONLY.</summary>
+    /// <summary>Legacy SMART_SEND_DRIVE_COMMAND path for bridges that reject the ATA pass-through command. INPUT-ONLY.</summary>
     private static bool? ReadLegacyStatus(SafeFileHandle handle, int driveIndex)
     {
         var request = new byte[33]; // SENDCMDINPARAMS
@@ -203,7 +203,7 @@ public static class SmartReader
 
         // Byte 4 is the driver error and must be zero. Bytes 19 and 20 are cylinder low and high,
         // at 16 + 3 and 16 + 4.
-        if (!Ioctl(handle, 0x0007C088 /* SMART_RCV_DRIVE_DATA */, request, output, out int returned)
+        if (!Ioctl(handle, 0x0007C084 /* SMART_SEND_DRIVE_COMMAND */, request, output, out int returned)
             || returned < output.Length || output[4] != 0)
             return null;
         if (output[19] == 0x4F && output[20] == 0xC2)
