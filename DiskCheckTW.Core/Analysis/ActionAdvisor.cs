@@ -12,15 +12,14 @@ public static class ActionAdvisor
 {
     public static ActionPlan Build(PhysicalDiskInfo disk, Diagnosis diagnosis, ScanResult? scan = null)
     {
-        // Any status outside these three, including Unknown, gets the insufficient-data plan.
-        var plan = diagnosis.Status switch
+        // Any status outside these three, InsufficientData included, gets the insufficient-data plan.
+        return diagnosis.Status switch
         {
             HealthStatus.Danger => Danger(disk, diagnosis, scan),
             HealthStatus.Caution => Caution(disk, diagnosis, scan),
             HealthStatus.Normal => Normal(disk, diagnosis, scan),
             _ => InsufficientData(disk, diagnosis, scan)
         };
-        return plan;
     }
 
     private static ActionPlan Danger(PhysicalDiskInfo disk, Diagnosis diagnosis, ScanResult? scan)
@@ -63,7 +62,7 @@ public static class ActionAdvisor
                 S.T("A019")));
 
         // SSD wear
-        if (diagnosis.LifeRemainingPercent is <= 10 || disk.NvmeHealth is { PercentageUsed: >= 90 })
+        if (diagnosis.LifeRemainingPercent is <= ActionRules.SsdLifeReplaceSoon || disk.NvmeHealth is { PercentageUsed: >= HealthRules.NvmeUsedCaution })
             steps.Add(Step(S.T("A020"),
                 S.T("A021")));
 
@@ -87,7 +86,7 @@ public static class ActionAdvisor
             Step(S.T("A028"),
                 S.T("A029")),
             Step(S.T("A030"),
-                S.F("A031", 3)),
+                S.F("A031", ActionRules.FullCheckIntervalMonths)),
         };
 
         // UltraDMA CRC 錯誤：資料本身未受損，但表示傳輸路徑出問題，列為需關注
@@ -96,12 +95,12 @@ public static class ActionAdvisor
                 S.T("A033")));
 
         // HDD high power-on hours — age alone is not a verdict
-        if (disk.Kind == DriveKind.Hdd && diagnosis.PowerOnHours is >= 35000)
+        if (disk.Kind == DriveKind.Hdd && diagnosis.PowerOnHours is >= ActionRules.HddOldHours)
             steps.Add(Step(S.T("A034"),
                 S.T("A035")));
 
         // SSD life remaining at or below 30% — informational step only
-        if (diagnosis.LifeRemainingPercent is <= 30 and var remaining)
+        if (diagnosis.LifeRemainingPercent is <= ActionRules.SsdLifePlanSoon and var remaining)
             steps.Add(Step(S.T("A036"),
                 S.F("A037", remaining)));
 

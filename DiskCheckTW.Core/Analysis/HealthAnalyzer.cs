@@ -121,7 +121,7 @@ public static class HealthAnalyzer
         temp = ReadTemperature(ata);
         // SATA SSDs get 70 °C, every other kind 55 °C, including Unknown. A null temperature
         // compares false and adds nothing.
-        var tempLimit = disk.Kind == DriveKind.SataSsd ? 70 : 55;
+        var tempLimit = disk.Kind == DriveKind.SataSsd ? HealthRules.SsdTempCaution : HealthRules.HddTempCaution;
         if (temp >= tempLimit)
             findings.Add(Find(FindingSeverity.Caution, "TEMP_HIGH",
                 S.F("H034", temp), S.F("H035", temp, tempLimit),
@@ -139,7 +139,7 @@ public static class HealthAnalyzer
         {
             // Life is read only for SATA SSDs; null skips the wear check.
             lifeRemainingPercent = SsdLifeRules.Read(disk, ata);
-            if (lifeRemainingPercent is <= 10)
+            if (lifeRemainingPercent is <= HealthRules.SsdLifeCaution)
                 findings.Add(Find(FindingSeverity.Caution, "SSD_LIFE_LOW",
                     S.F("H038", lifeRemainingPercent), S.F("H039", lifeRemainingPercent),
                     S.T("H040"), S.T("H041")));
@@ -194,14 +194,14 @@ public static class HealthAnalyzer
                 S.T("H065"), S.T("H066")));
 
         // The 90 percent line matches ActionAdvisor's SSD wear check.
-        if (log.PercentageUsed >= 90)
+        if (log.PercentageUsed >= HealthRules.NvmeUsedCaution)
             findings.Add(Find(FindingSeverity.Caution, "NVME_USED_HIGH",
-                S.F("H067", log.PercentageUsed), S.F("H068", log.PercentageUsed, 90),
+                S.F("H067", log.PercentageUsed), S.F("H068", log.PercentageUsed, HealthRules.NvmeUsedCaution),
                 S.T("H069"), S.T("H070")));
 
-        if (temp >= 70)
+        if (temp >= HealthRules.NvmeTempCaution)
             findings.Add(Find(FindingSeverity.Caution, "TEMP_HIGH",
-                S.F("H071", temp), S.F("H072", temp, 70),
+                S.F("H071", temp), S.F("H072", temp, HealthRules.NvmeTempCaution),
                 S.T("H073"), S.T("H074")));
     }
 
@@ -218,7 +218,7 @@ public static class HealthAnalyzer
         double slowRatio = total > 0 ? (double)scan.SlowBlocks / total : 0;
         // Error blocks count in the total, e.g. 20 slow of 1000 blocks is 2% and raises Caution,
         // while exactly 1% does not.
-        if (total > 0 && slowRatio > 0.01)
+        if (total > 0 && slowRatio > HealthRules.SlowBlockCautionRatio)
             findings.Add(Find(FindingSeverity.Caution, "SCAN_SLOW",
                 S.F("H079", slowRatio * 100),
                 S.F("H080", total, scan.SlowBlocks, slowRatio * 100),
@@ -250,7 +250,7 @@ public static class HealthAnalyzer
             // Only the low byte is used. Values of 0 or 120 and above are rejected as implausible,
             // and the next id is tried.
             int value = (int)(attribute.Raw & 0xFF);
-            if (value is >= 1 and <= 119)
+            if (value is >= HealthRules.TempMin and <= HealthRules.TempMax)
                 return value;
         }
         return null;

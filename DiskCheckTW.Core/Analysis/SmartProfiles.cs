@@ -57,10 +57,10 @@ public static class SmartProfiles
             Model("M300", "M400", "M500", "M600", "P300", "P400", "P500", "P600",
                   "C300", "C400", "C500", "C600"))
         {
-            bool bx500Ssd = Contains("MX500SSD", "BX500SSD", "MX300SSD", "BX300SSD", "MX200SSD",
+            bool retailMxBx = Contains("MX500SSD", "BX500SSD", "MX300SSD", "BX300SSD", "MX200SSD",
                                       "BX200SSD", "MX100SSD", "BX100SSD");
             // Retail MX/BX models map to MU03 unless the firmware starts with "MU01".
-            return bx500Ssd && !firmware.StartsWith("MU01") ? "SmartMicronMU03"
+            return retailMxBx && !firmware.StartsWith("MU01") ? "SmartMicronMU03"
                  : Contains("MU03") || firmware.StartsWith("MU03") ? "SmartMicronMU03"
                  : "SmartMicron";
         }

@@ -215,7 +215,7 @@ public static class ReportGenerator
         // gives Feb 28 or 29.
         if (plan.Urgency == ActionUrgency.Routine)
         {
-            sb.Append($"{S.T("R035")}{generatedAt.AddMonths(3).ToString("yyyy-MM-dd", Inv)}</p>\n");
+            sb.Append($"{S.T("R035")}{generatedAt.AddMonths(ActionRules.FullCheckIntervalMonths).ToString("yyyy-MM-dd", Inv)}</p>\n");
         }
         sb.Append("</section>\n");
     }
