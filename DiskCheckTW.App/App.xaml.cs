@@ -76,8 +76,7 @@ internal static class AppLanguage{
       "settings.json");
 
   internal static void Apply(){
-    var neutralName=Core.S.Language.Name;
-    var language=neutralName;
+    var language=Core.S.Language.Name;
     // A missing, unreadable or malformed file, or a value other than "zh-TW" or "en", keeps the
     // fallback name.
     try{

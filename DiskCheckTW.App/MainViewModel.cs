@@ -165,9 +165,9 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         // The grid has 50 columns by 40 rows of 9-pixel cells, which is 450 × 360 pixels at 4
         // bytes each (648,000 bytes). The last pixel row and column of each cell stay white as a
         // separator.
-        var pixels = new byte[50 * CellPixels * 40 * CellPixels * 4];
-        for (int y = 0; y < 40 * CellPixels; y++) for (int x = 0; x < 50 * CellPixels; x++) {
-            int i = (y * 50 * CellPixels + x) * 4;
+        var pixels = new byte[GridColumns * CellPixels * 40 * CellPixels * 4];
+        for (int y = 0; y < 40 * CellPixels; y++) for (int x = 0; x < GridColumns * CellPixels; x++) {
+            int i = (y * GridColumns * CellPixels + x) * 4;
             bool line = x % CellPixels == CellPixels - 1 || y % CellPixels == CellPixels - 1;
             // Bytes are in B, G, R, A order, so the cell fill is R194 G185 B178.
             pixels[i] = line ? (byte)255 : (byte)178; pixels[i + 1] = line ? (byte)255 : (byte)185; pixels[i + 2] = line ? (byte)255 : (byte)194; pixels[i + 3] = 255;
@@ -197,7 +197,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         // WriteableBitmap uses Bgra32 here, so copy the color and alpha before drawing the inner swatch.
         for (int i = 0; i < pixel.Length; i += 4) { pixel[i] = color.B; pixel[i + 1] = color.G; pixel[i + 2] = color.R; pixel[i + 3] = 255; }
         // Block k maps to column k % 50 and row k / 50, so block 123 is painted at x 207, y 18.
-        ScanGrid.WritePixels(new Int32Rect((p.BlockIndex % 50) * CellPixels, (p.BlockIndex / 50) * CellPixels, 8, 8), pixel, 32, 0);
+        ScanGrid.WritePixels(new Int32Rect((p.BlockIndex % GridColumns) * CellPixels, (p.BlockIndex / GridColumns) * CellPixels, 8, 8), pixel, 32, 0);
     }
     /// <summary>
     /// Decimal gigabytes are used, so 500,107,862,016 bytes show as "500.1 GB".
@@ -223,7 +223,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         // The bus string "Unknown" counts as missing. The serial keeps only its first four
         // characters, so "ABCDEFGH" becomes "ABCD••••".
         var bus = disk?.BusType; Bus = bus is null or "Unknown" ? L.T("U033") : bus; Serial = string.IsNullOrWhiteSpace(disk?.Serial) ? L.T("U034") : disk.Serial[..Math.Min(4, disk.Serial.Length)] + "••••";
-        Letters = disk?.DriveLetters is { Count: > 0 } ? string.Join(" ", disk!.DriveLetters) : L.T("U035");
+        Letters = disk?.DriveLetters is { Count: > 0 } ? string.Join(" ", disk.DriveLetters) : L.T("U035");
 
         // With no disk, every section is reset and the analysis is skipped.
         if (disk is null) { Temperature = Hours = Cycles = LifeRemaining = HealthText = L.T("U036"); HealthBrush = Brushes.Gray; Summary = L.T("U037"); AtaVisibility = NvmeVisibility = Visibility.Collapsed; SmartUnavailableVisibility = Visibility.Visible; SmartUnavailableText = L.T("U038"); return; }
@@ -242,7 +242,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         for (var i = 0; i < action.Steps.Count; i++) ActionSteps.Add(new(i + 1 + ".", action.Steps[i].Title, action.Steps[i].Detail));
         if (action.Urgency == ActionUrgency.Routine) {
             // The date is recomputed from local time each time Show runs.
-            NextCheckDate = L.F("U040", DateTime.Now.AddMonths(3));
+            NextCheckDate = L.F("U040", DateTime.Now.AddMonths(ActionRules.FullCheckIntervalMonths));
             NextCheckVisibility = Visibility.Visible;
         }
         ActionVisibility = Visibility.Visible;
@@ -300,7 +300,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         // Values from 10^12 bytes up are shown in TB, smaller ones in GB.
         return bytes >= 1_000_000_000_000m ? L.F("U068", units, bytes / 1_000_000_000_000m) : L.F("U069", units, bytes / 1_000_000_000m);
     }
-    private static string Value(string? text) => string.IsNullOrWhiteSpace(text) ? L.T("U070") : text!;
+    private static string Value(string? text) => string.IsNullOrWhiteSpace(text) ? L.T("U070") : text;
     /// <summary>
     /// CallerMemberName supplies the calling property's name.
     /// </summary>

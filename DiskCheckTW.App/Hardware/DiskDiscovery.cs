@@ -44,11 +44,11 @@ public static class DiskDiscovery
                 continue; // never opened even for query rights: disk not present, ignore.
 
             // Descriptor (bus, model, firmware).
-            byte[]? descriptor = NativeDisk.Query(h!, 0);
+            byte[]? descriptor = NativeDisk.Query(h, 0);
 
             // Total size.
             byte[] length = new byte[8];
-            bool sizeOk = NativeDisk.Ioctl(h!, NativeDisk.DiskLength, null, length, out int sizeReturned) && sizeReturned >= 8;
+            bool sizeOk = NativeDisk.Ioctl(h, NativeDisk.DiskLength, null, length, out int sizeReturned) && sizeReturned >= 8;
 
             // A disk is listed if either query worked, so its fields may be blank or its size
             // zero.
@@ -58,7 +58,7 @@ public static class DiskDiscovery
             string busName = descriptor is { Length: >= 32 } ? BusName(NativeDisk.U32(descriptor, 28)) : "Unknown";
 
             // Seek penalty: set for spinning disks, clear for flash.
-            byte[]? seekPenalty = NativeDisk.Query(h!, 7);
+            byte[]? seekPenalty = NativeDisk.Query(h, 7);
             // An NVMe bus decides the kind before any seek-penalty check. A missing seek-penalty
             // reply leaves the kind Unknown.
             var kind = busName == "NVMe" ? DriveKind.NvmeSsd
@@ -69,10 +69,10 @@ public static class DiskDiscovery
                 kind = DriveKind.Unknown; // A missing seek penalty behind USB/RAID does not prove flash.
 
             // Logical sector size from the access alignment descriptor.
-            byte[]? alignment = NativeDisk.Query(h!, 6);
+            byte[]? alignment = NativeDisk.Query(h, 6);
             // Byte offset 16 of the alignment descriptor. Only values from 1 to int.MaxValue are
             // kept; anything else becomes null.
-            var physicalSectorSize = alignment is { Length: >= 20 } && NativeDisk.U32(alignment, 16) is > 0 and var raw && raw <= int.MaxValue
+            var logicalSectorSize = alignment is { Length: >= 20 } && NativeDisk.U32(alignment, 16) is > 0 and var raw && raw <= int.MaxValue
                 ? (int?)NativeDisk.U32(alignment, 16) : null;
 
             // A volume spanning several disks lists its letter on each of them.
@@ -86,7 +86,7 @@ public static class DiskDiscovery
                 Firmware = DescriptorString(descriptor, 20),
                 Serial = DescriptorString(descriptor, 24),
                 SizeBytes = sizeOk ? (long)NativeDisk.U64(length, 0) : 0,
-                LogicalSectorSize = physicalSectorSize,
+                LogicalSectorSize = logicalSectorSize,
                 Kind = kind,
                 BusType = busName,
                 DriveLetters = driveLetters,

@@ -35,13 +35,13 @@ internal static class NativeDisk
     /// device queries. With read true it is GENERIC_READ.
     /// </summary>
     internal static SafeFileHandle Open(string path, bool read = false) =>
-        CreateFileW(path, read ? unchecked((uint)int.MinValue) : 0, ShareReadWrite, nint.Zero, OpenExisting, 0, nint.Zero);
+        CreateFileW(path, read ? 0x80000000 : 0, ShareReadWrite, nint.Zero, OpenExisting, 0, nint.Zero);
 
     /// <summary>
     /// Requests GENERIC_READ together with GENERIC_WRITE.
     /// </summary>
     internal static SafeFileHandle OpenForSmartQuery(string path) =>
-        CreateFileW(path, unchecked((uint)int.MinValue) | 0x40000000, ShareReadWrite, nint.Zero, OpenExisting, 0, nint.Zero);
+        CreateFileW(path, 0x80000000 | 0x40000000, ShareReadWrite, nint.Zero, OpenExisting, 0, nint.Zero);
 
     /// <summary>
     /// The call is synchronous with no overlapped structure. A null input is passed with length 0.

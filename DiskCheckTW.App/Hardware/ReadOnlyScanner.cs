@@ -39,7 +39,7 @@ public sealed class ReadOnlyScanner
     /// scatter reaches the end of the disk. Pure so that it can be tested without
     /// physical media.
     /// </summary>
-    internal static (int AlignBytes, int IoSize, long TotalBytes, long Sectors_, int Blocks) Layout(long sizeBytes, int? sectorSize)
+    internal static (int AlignBytes, int IoSize, long TotalBytes, long Requests, int Blocks) Layout(long sizeBytes, int? sectorSize)
     {
         // A missing or non-positive sector size is treated as 512.
         int logical = sectorSize is > 0 ? sectorSize.Value : 512;
@@ -49,15 +49,15 @@ public sealed class ReadOnlyScanner
         int align = checked(logical / Gcd(logical, 4096) * 4096);
         // Bytes per request: the largest multiple of align not above 1 MiB, e.g. 1048576 for align
         // 4096.
-        int sectors = ReadBytes / align * align;
-        if (sectors == 0 || sizeBytes <= 0)
-            return (align, sectors, 0, 0, 0);
+        int ioSize = ReadBytes / align * align;
+        if (ioSize == 0 || sizeBytes <= 0)
+            return (align, ioSize, 0, 0, 0);
         // Trailing bytes short of one alignment unit are never read.
         long total = sizeBytes / align * align;
         // Number of requests, rounded up so the final partial one is included. A 10 GiB disk gives
         // 10240 requests spread over 2000 blocks.
-        long sectorCount = total / sectors + (total % sectors == 0 ? 0 : 1);
-        return (align, sectors, total, sectorCount, (int)Math.Min((long)MaxBlocks, sectorCount));
+        long requestCount = total / ioSize + (total % ioSize == 0 ? 0 : 1);
+        return (align, ioSize, total, requestCount, (int)Math.Min(MaxBlocks, requestCount));
     }
 
     private static int Gcd(int a, int b)
@@ -75,7 +75,7 @@ public sealed class ReadOnlyScanner
     {
         var watch = Stopwatch.StartNew();
         DateTime started = DateTime.Now;
-        (int align, int sectors, long total, long sectorCount, int blockCount) = Layout(disk.SizeBytes, disk.LogicalSectorSize);
+        (int align, int ioSize, long total, long requestCount, int blockCount) = Layout(disk.SizeBytes, disk.LogicalSectorSize);
         var result = new ScanResult { Mode = mode, StartedAt = started, BlocksTotal = blockCount };
         if (blockCount == 0)
         {
@@ -130,19 +130,19 @@ public sealed class ReadOnlyScanner
                     break;
                 }
 
-                // Each block gets q = sectorCount / blockCount requests, and the remainder r is
-                // spread by r × block / blockCount, so the last block ends exactly at sectorCount.
+                // Each block gets q = requestCount / blockCount requests, and the remainder r is
+                // spread by r × block / blockCount, so the last block ends exactly at requestCount.
                 // With 10240 and 2000, q = 5 and r = 240: block 1 covers 5 to 9, and block 1999
                 // ends at 10240.
-                long firstSector = sectorCount / blockCount * block + sectorCount % blockCount * block / blockCount;
-                long lastSectorExclusive = sectorCount / blockCount * (block + 1) + sectorCount % blockCount * (block + 1) / blockCount;
+                long firstRequest = requestCount / blockCount * block + requestCount % blockCount * block / blockCount;
+                long lastRequestExclusive = requestCount / blockCount * (block + 1) + requestCount % blockCount * (block + 1) / blockCount;
                 // Lower middle request; every mode other than Full reads only this one. Requests 5
                 // to 9 give 7.
-                long middle = firstSector + (lastSectorExclusive - firstSector - 1) / 2;
+                long middle = firstRequest + (lastRequestExclusive - firstRequest - 1) / 2;
 
                 BlockState blockState = BlockState.Ok;
-                long current = mode == ScanMode.Full ? firstSector : middle;
-                long end = mode == ScanMode.Full ? lastSectorExclusive : middle + 1;
+                long current = mode == ScanMode.Full ? firstRequest : middle;
+                long end = mode == ScanMode.Full ? lastRequestExclusive : middle + 1;
                 while (current < end)
                 {
                     if (ct.IsCancellationRequested)
@@ -151,10 +151,10 @@ public sealed class ReadOnlyScanner
                         break;
                     }
 
-                    long offset = current * sectors;
+                    long offset = current * ioSize;
                     // Only the last request can be shorter, and it stays a multiple of align
                     // because total and offset both are.
-                    uint length = (uint)Math.Min(sectors, total - offset);
+                    uint length = (uint)Math.Min(ioSize, total - offset);
                     BlockState requestState = BlockState.Error;
                     int lastError = 0;
                     for (int attempt = 0; attempt <= MaxRetries; attempt++)
@@ -275,7 +275,7 @@ public sealed class ReadOnlyScanner
             var watch = Stopwatch.StartNew();
             bool ok = ReadFile(file, buffer, length, out uint read, &overlapped);
             int error = ok ? 0 : Marshal.GetLastWin32Error();
-            if (!ok && error == /* ERROR_IO_PENDING */ 997)
+            if (!ok && error == IoPending)
             {
                 bool wasSignalled = done.WaitOne(TimeSpan.FromSeconds(TimeoutSeconds));
                 if (!wasSignalled || ct.IsCancellationRequested)
@@ -286,7 +286,7 @@ public sealed class ReadOnlyScanner
                 ok = GetOverlappedResult(file, &overlapped, out read, wait: true);
                 // A timed-out read reports 1460 and fails even if it finished while being
                 // cancelled.
-                error = !wasSignalled ? /* ERROR_TIMEOUT */ 1460 : ok ? 0 : Marshal.GetLastWin32Error();
+                error = !wasSignalled ? TimeoutError : ok ? 0 : Marshal.GetLastWin32Error();
                 if (!wasSignalled)
                     ok = false;
             }

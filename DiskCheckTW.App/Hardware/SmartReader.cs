@@ -23,16 +23,14 @@ public static class SmartReader
 
         try
         {
-            string reason;
             if (disk.BusType is not ("ATA" or "SATA" or "NVMe"))
             {
-                reason = disk.BusType switch
+                unavailableReason = disk.BusType switch
                 {
                     "USB" => L.T("U128"),
                     "RAID" => L.T("U129"),
                     _ => L.T("U130"),
                 };
-                unavailableReason = reason;
             }
             else
             {
@@ -233,7 +231,7 @@ public static class SmartReader
         request[12] = (byte)driveIndex;
         var output = new byte[16 + Sector];
         // Needs the full 528 bytes and a zero driver error. The page starts at byte 16.
-        if (!Ioctl(handle, 0x0007C088 /* SMART_RCV_DRIVE_DATA */, request, output, out int returned)
+        if (!Ioctl(handle, SmartReceive, request, output, out int returned)
             || returned < 16 + Sector || output[4] != 0)
             return null;
         return output.AsSpan(16, Sector).ToArray();
@@ -273,7 +271,7 @@ public static class SmartReader
         var output = new byte[header.Length];
         // A short reply, or ERR or DF set in the returned status byte at 40 + 6, means the command
         // failed.
-        if (!Ioctl(handle, 0x0004D02C /* IOCTL_ATA_PASS_THROUGH */, header, output, out int returned)
+        if (!Ioctl(handle, AtaPassThrough, header, output, out int returned)
             || returned < output.Length
             || (output[40 + 6] & (0x01 /* ERR */ | 0x20 /* DF */)) != 0)
         {
@@ -287,8 +285,6 @@ public static class SmartReader
     {
         // Health information log through the protocol-specific storage property, asked of the device
         // first and then of the adapter.
-        const uint storageQueryProperty = 0x002D1400; // IOCTL_STORAGE_QUERY_PROPERTY
-
         // The adapter property is asked only when the device property gives no usable log.
         foreach (uint property in new[] { 0x32u, 0x31u }) // device, then adapter protocol-specific property
         {
@@ -304,7 +300,7 @@ public static class SmartReader
             var response = new byte[request.Length];
             // Version must equal the 48-byte descriptor size, and the echoed types must be NVMe
             // and log page.
-            if (!Ioctl(handle, storageQueryProperty, request, response, out int returned)
+            if (!Ioctl(handle, StorageQuery, request, response, out int returned)
                 || returned < 560
                 || U32(response, 0) != 48
                 || U32(response, 8) != 3
