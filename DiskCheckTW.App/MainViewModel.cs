@@ -54,7 +54,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         _temperature = L.T("U009"), _hours = L.T("U010"), _cycles = L.T("U011"),
         _lifeRemaining = L.T("U012"), _healthText = L.T("U013"), _summary = L.T("U014");
     private Brush _healthBrush = Brushes.Gray;
-    private string _actionUrgency = "", _actionHeadline = "", _nextCheckDate = "";
+    private string _actionUrgencyText = "", _actionHeadline = "", _nextCheckDate = "";
     private Brush _actionBrush = Brushes.Gray, _actionTextBrush = Brushes.White;
     private Visibility _actionVisibility = Visibility.Collapsed, _nextCheckVisibility = Visibility.Collapsed;
     private Visibility _ataVisibility = Visibility.Collapsed, _nvmeVisibility = Visibility.Collapsed;
@@ -75,7 +75,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
     public string HealthText { get => _healthText; private set { _healthText = value; Changed(); } }
     public string Summary { get => _summary; private set { _summary = value; Changed(); } }
     public Brush HealthBrush { get => _healthBrush; private set { _healthBrush = value; Changed(); } }
-    public string ActionUrgencyText { get => _actionUrgency; private set { _actionUrgency = value; Changed(); } }
+    public string ActionUrgencyText { get => _actionUrgencyText; private set { _actionUrgencyText = value; Changed(); } }
     public string ActionHeadline { get => _actionHeadline; private set { _actionHeadline = value; Changed(); } }
     public Brush ActionBrush { get => _actionBrush; private set { _actionBrush = value; Changed(); } }
     public Brush ActionTextBrush { get => _actionTextBrush; private set { _actionTextBrush = value; Changed(); } }
@@ -227,20 +227,20 @@ public sealed class MainViewModel : INotifyPropertyChanged {
 
         // With no disk, every section is reset and the analysis is skipped.
         if (disk is null) { Temperature = Hours = Cycles = LifeRemaining = HealthText = L.T("U036"); HealthBrush = Brushes.Gray; Summary = L.T("U037"); AtaVisibility = NvmeVisibility = Visibility.Collapsed; SmartUnavailableVisibility = Visibility.Visible; SmartUnavailableText = L.T("U038"); return; }
-        var report = HealthAnalyzer.Analyze(disk, LastScan);
-        var action = ActionAdvisor.Build(disk, report, LastScan);
-        ActionUrgencyText = action.UrgencyText;
-        ActionHeadline = action.Headline;
-        ActionBrush = action.Urgency switch {
+        var diagnosis = HealthAnalyzer.Analyze(disk, LastScan);
+        var plan = ActionAdvisor.Build(disk, diagnosis, LastScan);
+        ActionUrgencyText = plan.UrgencyText;
+        ActionHeadline = plan.Headline;
+        ActionBrush = plan.Urgency switch {
             ActionUrgency.Immediate => Brushes.Firebrick,
             ActionUrgency.Soon => Brushes.Goldenrod,
             ActionUrgency.Routine => Brushes.ForestGreen,
             _ => Brushes.Gray
         };
         // Only the Goldenrod background gets black text.
-        ActionTextBrush = action.Urgency == ActionUrgency.Soon ? Brushes.Black : Brushes.White;
-        for (var i = 0; i < action.Steps.Count; i++) ActionSteps.Add(new(i + 1 + ".", action.Steps[i].Title, action.Steps[i].Detail));
-        if (action.Urgency == ActionUrgency.Routine) {
+        ActionTextBrush = plan.Urgency == ActionUrgency.Soon ? Brushes.Black : Brushes.White;
+        for (var i = 0; i < plan.Steps.Count; i++) ActionSteps.Add(new(i + 1 + ".", plan.Steps[i].Title, plan.Steps[i].Detail));
+        if (plan.Urgency == ActionUrgency.Routine) {
             // The date is recomputed from local time each time Show runs.
             NextCheckDate = L.F("U040", DateTime.Now.AddMonths(ActionRules.FullCheckIntervalMonths));
             NextCheckVisibility = Visibility.Visible;
@@ -248,25 +248,25 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         ActionVisibility = Visibility.Visible;
         // The fallback order is analyzer, then NVMe log, then ATA attribute 0xC2 using only its
         // low raw byte, so raw 0x280023 shows "35 °C".
-        Temperature = report.TemperatureCelsius is { } t ? $"{t} °C" : disk.NvmeHealth?.TemperatureCelsius is { } n ? $"{n} °C" : disk.AtaSmart?.Get(0xC2) is { } rt ? $"{rt.Raw & 0xFF} °C" : L.T("U041");
+        Temperature = diagnosis.TemperatureCelsius is { } t ? $"{t} °C" : disk.NvmeHealth?.TemperatureCelsius is { } n ? $"{n} °C" : disk.AtaSmart?.Get(0xC2) is { } rt ? $"{rt.Raw & 0xFF} °C" : L.T("U041");
         // Attributes 9 and 12 use the whole raw value, unlike the temperature.
-        ulong? hours = report.PowerOnHours ?? disk.NvmeHealth?.PowerOnHours ?? disk.AtaSmart?.Get(9)?.Raw;
+        ulong? hours = diagnosis.PowerOnHours ?? disk.NvmeHealth?.PowerOnHours ?? disk.AtaSmart?.Get(9)?.Raw;
         Hours = hours is null ? L.T("U043") : L.F("U042", hours.Value);
-        ulong? cycles = report.PowerCycles ?? disk.NvmeHealth?.PowerCycles ?? disk.AtaSmart?.Get(12)?.Raw;
+        ulong? cycles = diagnosis.PowerCycles ?? disk.NvmeHealth?.PowerCycles ?? disk.AtaSmart?.Get(12)?.Raw;
         Cycles = cycles is null ? L.T("U045") : L.F("U044", cycles.Value);
-        // HDDs always show the fixed U046 text, whatever the report holds.
-        LifeRemaining = disk.Kind == DriveKind.Hdd ? L.T("U046") : report.LifeRemainingPercent is { } life ? $"{life}%" : L.T("U047");
-        HealthText = report.StatusText;
-        HealthBrush = report.Status switch {
+        // HDDs always show the fixed U046 text, whatever the diagnosis holds.
+        LifeRemaining = disk.Kind == DriveKind.Hdd ? L.T("U046") : diagnosis.LifeRemainingPercent is { } life ? $"{life}%" : L.T("U047");
+        HealthText = diagnosis.StatusText;
+        HealthBrush = diagnosis.Status switch {
             HealthStatus.Normal => Brushes.ForestGreen,
             HealthStatus.Caution => Brushes.DarkGoldenrod,
             HealthStatus.Danger => Brushes.Firebrick,
             _ => Brushes.Gray
         };
-        // A health-unavailable reason replaces the report summary.
-        Summary = !string.IsNullOrWhiteSpace(disk.HealthUnavailableReason) ? disk.HealthUnavailableReason : Value(report.Summary);
-        foreach (var f in report.Findings) Findings.Add(f);
-        NoFindingsVisibility = report.Findings.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        // A health-unavailable reason replaces the diagnosis summary.
+        Summary = !string.IsNullOrWhiteSpace(disk.HealthUnavailableReason) ? disk.HealthUnavailableReason : Value(diagnosis.Summary);
+        foreach (var f in diagnosis.Findings) Findings.Add(f);
+        NoFindingsVisibility = diagnosis.Findings.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
         // Raw values are padded to at least 12 hex digits. A missing threshold shows the U052
         // text.
